@@ -237,14 +237,14 @@ namespace plugins
 		public void BeltaroEnviarLoteRpsSincrono(nfsetipos.BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, int tentativas, int intervalo,  ref string resposta)
 		{
             nfsecomum.Log.WriteLine("plugin_fgmaiss BeltaroEnviarLoteRpsSincrono " + VERSAO);
-			
+            BeltaroEnviarLoteRps(envio, url, certificado, ref resposta);
 		}
 
         public void BeltaroConsultarLoteRps(nfsetipos.BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
             nfsecomum.Log.WriteLine("plugin_fgmaiss BeltaroConsultarLoteRps " + VERSAO);
 
-            resposta = nfsecomum.Rotinas.OperacaoNaoImplementada("ConsultarNfse");
+            resposta = nfsecomum.Rotinas.OperacaoNaoImplementada("ConsultarLoteRps");
         }
 
         public void BeltaroConsultarNfseRps(nfsetipos.BeltaroConsultarNfseRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
