@@ -219,15 +219,19 @@ namespace plugins
             // The url is used as a folder path, so the file lands directly in that folder; an
             // existing file with the same name is overwritten.
             StreamWriter arq = new StreamWriter(url + @"\" + nomeArquivo);
-
-            // The header has to come before the detail records, because the header line opens the
-            // file.
-            this.Cabecalho(envio, arq);
-            this.Detalhe(envio, arq);
-
-            // Closing the writer flushes the buffered text; the success message is only built
-            // after that.
-            arq.Close();
+            try
+            {
+                // The header has to come before the detail records, because the header line opens the
+                // file.
+                this.Cabecalho(envio, arq);
+                this.Detalhe(envio, arq);
+            }
+            finally
+            {
+                // Closing the writer, even when writing fails, flushes the buffered text and frees
+                // the file; the success message is only built after that.
+                arq.Close();
+            }
 
             // Code 00 together with the full file path is the only confirmation returned to the
             // caller.
