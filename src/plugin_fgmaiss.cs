@@ -70,15 +70,15 @@ namespace plugins
         {
             // Replacing ',' lets the split work whether the current culture uses a comma or a dot
             // as decimal separator.
-            string tmp = valor.ToString().Replace(",", ".");
-            if (!tmp.Contains("."))
+            string texto = valor.ToString().Replace(",", ".");
+            if (!texto.Contains("."))
             {
-                return tmp.PadLeft(inteiras, '0') + "00";
+                return texto.PadLeft(inteiras, '0') + "00";
             }
             else
             {
-                string[] tmp2 = tmp.Split('.');
-                return tmp2[0].PadLeft(inteiras, '0') + tmp2[1].PadRight(2, '0');
+                string[] partes = texto.Split('.');
+                return partes[0].PadLeft(inteiras, '0') + partes[1].PadRight(2, '0');
             }
         }
 
